@@ -11,7 +11,7 @@ public interface IDialogService
     /// Returns null when the user cancels.
     /// </summary>
     double? AskDouble(string prompt, double currentValue);
-    bool ShowConfirmation(string message, string title, bool isWarning = false);
+    bool ShowConfirmation(string message, string title, bool isDestructive = false);
 
     void OpenFolder(string path);
 }

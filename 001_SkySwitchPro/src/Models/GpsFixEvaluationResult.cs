@@ -1,0 +1,3 @@
+namespace SkySwitchPro.Models;
+
+public sealed record GpsFixEvaluationResult(GpsFixQuality Quality, string Reason);

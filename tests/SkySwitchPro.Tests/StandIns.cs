@@ -1,0 +1,66 @@
+using System.Diagnostics;
+
+namespace SkySwitchPro.Tests;
+
+/// <summary>The device stand-in behind socat on a pseudo-terminal, opened as a serial port.</summary>
+public sealed class DeviceStandIn : IDisposable
+{
+    private Process? _socat;
+
+    public DeviceStandIn(string? path = null)
+    {
+        PortPath = path ?? Path.Combine(Path.GetTempPath(), $"skyswitch-{Guid.NewGuid():N}");
+        Start();
+    }
+
+    public string PortPath { get; }
+
+    public void Start()
+    {
+        var device = Path.Combine(AppContext.BaseDirectory, "SkySwitchDevice.dll");
+        _socat = Process.Start(new ProcessStartInfo("socat",
+            $"pty,raw,echo=0,link={PortPath} EXEC:\"dotnet {device}\"") { UseShellExecute = false })!;
+        var watch = Stopwatch.StartNew();
+        while (!File.Exists(PortPath) && watch.Elapsed < TimeSpan.FromSeconds(5))
+            Thread.Sleep(20);
+    }
+
+    public void Stop()
+    {
+        _socat?.Kill(entireProcessTree: true);
+        _socat?.WaitForExit();
+        _socat = null;
+        File.Delete(PortPath);
+    }
+
+    public void Dispose() => Stop();
+}
+
+/// <summary>The mount stand-in on 127.0.0.1 at a free port.</summary>
+public sealed class MountStandIn : IDisposable
+{
+    private readonly Process _process;
+
+    public MountStandIn()
+    {
+        var mount = Path.Combine(AppContext.BaseDirectory, "TenMicronMount.dll");
+        _process = Process.Start(new ProcessStartInfo("dotnet", $"{mount} 0") { RedirectStandardOutput = true, UseShellExecute = false })!;
+        Port = int.Parse(_process.StandardOutput.ReadLine()!.Split(' ')[1]);
+    }
+
+    public int Port { get; }
+    public string ConnectionId => $"127.0.0.1:{Port}";
+
+    public async Task<MountProtocol.TenMicronTcpClient> ConnectAsync()
+    {
+        var client = new MountProtocol.TenMicronTcpClient("127.0.0.1", Port);
+        await client.ConnectAsync();
+        return client;
+    }
+
+    public void Dispose()
+    {
+        _process.Kill(entireProcessTree: true);
+        _process.WaitForExit();
+    }
+}
