@@ -15,6 +15,12 @@ namespace SkySwitchPro.Services;
 /// </summary>
 public sealed class TimeSyncAlgorithm
 {
+    /// <summary>
+    /// Round trips under a millisecond differ by scheduling noise alone, so the relative RTT
+    /// rule measures from at least this much.
+    /// </summary>
+    private const double MinimumTypicalRttMs = 1.0;
+
     private readonly IMonotonicClock _clock;
     private readonly ILogger _logger;
 
@@ -104,7 +110,7 @@ public sealed class TimeSyncAlgorithm
         var medianRtt = Median(samples.Select(s => s.RttMs));
         var valid = samples
             .Where(s => s.RttMs <= TimeSyncSettings.MaxAcceptableRttMs
-                        && s.RttMs <= TimeSyncSettings.RelativeRttThresholdFactor * medianRtt)
+                        && s.RttMs <= TimeSyncSettings.RelativeRttThresholdFactor * Math.Max(medianRtt, MinimumTypicalRttMs))
             .ToList();
 
         if (valid.Count < minValid)

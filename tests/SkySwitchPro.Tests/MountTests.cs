@@ -1,0 +1,112 @@
+using System.Diagnostics;
+using Microsoft.Extensions.Logging.Abstractions;
+using SkySwitchPro.Models;
+using SkySwitchPro.MountProtocol;
+using SkySwitchPro.Services;
+using Xunit;
+
+namespace SkySwitchPro.Tests;
+
+public class MountTests
+{
+    [Fact]
+    public async Task ProbeAnswersWhetherAMountListens()
+    {
+        await using var provider = TestHost.Build();
+        var sync = provider.Get<IMountSyncService>();
+        using (var mount = new MountStandIn())
+            Assert.True(await sync.ProbeAsync(mount.ConnectionId));
+
+        Assert.False(await sync.ProbeAsync("127.0.0.1:1"));
+    }
+
+    [Fact]
+    public async Task SyncSetsTheMountClockAndSiteFromTheGps()
+    {
+        using var mount = new MountStandIn();
+        await using var provider = TestHost.Build();
+        var now = DateTime.UtcNow;
+        var gps = new GpsData
+        {
+            UtcOk = true, UtcDateOk = true, UtcAgeSeconds = 0,
+            UtcHms = uint.Parse(now.ToString("HHmmss")), UtcDate = uint.Parse(now.ToString("yyMMdd")),
+            Latitude = 48.137154, Longitude = 11.576124, Elevation = 519.6
+        };
+        var options = new MountSyncOptions
+        {
+            SyncTime = true, SyncLocation = true, SyncElevation = true,
+            TimeReference = new GpsTimeReference(DateTime.UtcNow, Stopwatch.GetTimestamp())
+        };
+
+        var result = await provider.Get<IMountSyncService>().SyncAsync(mount.ConnectionId, gps, options);
+
+        Assert.True(result.Success, result.ErrorMessage);
+        await using var client = await mount.ConnectAsync();
+        var before = DateTime.UtcNow;
+        var mountUtc = TcpMountSyncService.JulianDateToUtc(await client.GetJulianDateAsync());
+        var after = DateTime.UtcNow;
+        var offset = (mountUtc - (before + (after - before) / 2)).TotalMilliseconds;
+        Assert.InRange(offset, -TimeSyncSettings.AcceptanceThresholdMs, TimeSyncSettings.AcceptanceThresholdMs);
+        Assert.Equal(48.137154, await client.GetLatitudeAsync(), 3);
+        Assert.Equal(11.576124, await client.GetLongitudeAsync(), 3);
+        Assert.Equal(519.6, await client.GetElevationAsync(), 1);
+    }
+
+    [Fact]
+    public void DmsFormatIsSignedCarriesSecondsAndRejectsMalformedText()
+    {
+        Assert.Equal("+48*08:14", TenMicronDmsFormat.FormatLatitude(48.137154));
+        Assert.Equal("-011*35:00", TenMicronDmsFormat.FormatLongitude(-11.583332));
+        Assert.Equal("+00*00:00", TenMicronDmsFormat.FormatLatitude(0));
+
+        Assert.Equal(-48.5, TenMicronDmsFormat.ParseDm("-48*30")!.Value, 6);
+        Assert.Equal(48.137222, TenMicronDmsFormat.ParseDm("+48*08:14")!.Value, 6);
+        Assert.Equal(48.1375, TenMicronDmsFormat.ParseDm("+48*08:15.0")!.Value, 6);
+        Assert.Null(TenMicronDmsFormat.ParseDm("+48:08:14"));
+        Assert.Null(TenMicronDmsFormat.ParseDm("+48*61"));
+        Assert.Null(TenMicronDmsFormat.ParseDm("abc"));
+    }
+
+    [Fact]
+    public async Task TimeSyncFailsWhenTooFewSamplesHaveAShortRoundTrip()
+    {
+        // Four of the seven samples take 600 ms on the monotonic clock, over MaxAcceptableRttMs.
+        var clock = new SteppingClock(i => i % 4 == 1 ? 600 : 10);
+        var transport = new ClockTransport();
+        var algorithm = new TimeSyncAlgorithm(clock, NullLogger.Instance);
+
+        var result = await algorithm.RunAsync(transport, new GpsTimeReference(DateTime.UtcNow, clock.GetTimestamp()));
+
+        Assert.False(result.Success);
+        Assert.True(result.ValidSampleCount < TimeSyncSettings.MinValidSamples);
+        Assert.Equal(0, transport.Corrections);
+    }
+
+    /// <summary>A clock whose i-th reading is the sum of the steps before it, in milliseconds.</summary>
+    private sealed class SteppingClock(Func<int, long> stepMs) : IMonotonicClock
+    {
+        private int _readings;
+        private long _now;
+        public long Frequency => 1000;
+        public long GetTimestamp() => _now += stepMs(_readings++);
+    }
+
+    /// <summary>A mount whose clock is this machine's clock.</summary>
+    private sealed class ClockTransport : ITenMicronTransport
+    {
+        public int Corrections { get; private set; }
+        public bool IsConnected => true;
+        public Task ConnectAsync(CancellationToken ct = default) => Task.CompletedTask;
+        public Task<string> GetFirmwareVersionAsync(CancellationToken ct = default) => Task.FromResult("1");
+        public Task<double> GetJulianDateAsync(CancellationToken ct = default) =>
+            Task.FromResult((DateTime.UtcNow - new DateTime(2000, 1, 1, 12, 0, 0, DateTimeKind.Utc)).TotalDays + 2451545.0);
+        public Task<bool> SetUtcAsync(DateTime utc, CancellationToken ct = default) => Task.FromResult(true);
+        public Task<bool> ApplyClockCorrectionAsync(int milliseconds, CancellationToken ct = default) => Task.FromResult(++Corrections > 0);
+        public Task<bool> SetLatitudeAsync(double latitude, CancellationToken ct = default) => Task.FromResult(true);
+        public Task<bool> SetLongitudeAsync(double longitudeGps, CancellationToken ct = default) => Task.FromResult(true);
+        public Task<bool> SetElevationAsync(double elevation, CancellationToken ct = default) => Task.FromResult(true);
+        public Task<bool> SetTemperatureAsync(double temperature, CancellationToken ct = default) => Task.FromResult(true);
+        public Task<bool> SetPressureAsync(double pressure, CancellationToken ct = default) => Task.FromResult(true);
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+}
