@@ -25,6 +25,13 @@ public sealed class DeviceStandIn : IDisposable
             Thread.Sleep(20);
     }
 
+    /// <summary>Stops (SIGSTOP) and resumes (SIGCONT) the device process, which then answers late.</summary>
+    public void Pause() => Signal("STOP");
+    public void Resume() => Signal("CONT");
+
+    private void Signal(string signal) =>
+        Process.Start("pkill", $"-{signal} -f {Path.GetFileName(PortPath)}")!.WaitForExit();
+
     public void Stop()
     {
         _socat?.Kill(entireProcessTree: true);
