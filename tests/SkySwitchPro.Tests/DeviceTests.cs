@@ -82,7 +82,7 @@ public class DeviceTests
         channel.Release();
         await Task.WhenAll(first, low, high);
         Assert.Equal(["ALL", "PULSE 2000", "WX"], channel.Sent);
-        Assert.Equal("PULSE:OK", high.Result.Response);
+        Assert.Equal("PULSE:OK", (await high).Response);
 
         channel.Hold();
         var blocking = queue.EnqueueAsync("GPS");
