@@ -32,11 +32,10 @@ public class AutoSyncTests
         await TestHost.WaitUntilAsync(() => coordinator.Current.Kind is MountSyncStatusKind.Synchronized or MountSyncStatusKind.Failed, 40);
         polling.Stop();
 
-        Assert.Equal(MountSyncStatusKind.Synchronized, coordinator.Current.Kind);
+        Assert.True(coordinator.Current.Kind == MountSyncStatusKind.Synchronized, coordinator.Current.Text);
         Assert.Contains(MountSyncStatusKind.FixValidating, kinds);
+        Assert.InRange(await mount.ClockOffsetMsAsync(), -TimeSyncSettings.AcceptanceThresholdMs, TimeSyncSettings.AcceptanceThresholdMs);
         await using var client = await mount.ConnectAsync();
-        var mountUtc = TcpMountSyncService.JulianDateToUtc(await client.GetJulianDateAsync());
-        Assert.InRange((mountUtc - DateTime.UtcNow).TotalMilliseconds, -TimeSyncSettings.AcceptanceThresholdMs, TimeSyncSettings.AcceptanceThresholdMs);
         Assert.Equal(48.137154, await client.GetLatitudeAsync(), 3);
         Assert.Equal(11.576124, await client.GetLongitudeAsync(), 3);
         Assert.Equal(519.6, await client.GetElevationAsync(), 1);

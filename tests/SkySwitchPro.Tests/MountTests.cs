@@ -41,12 +41,8 @@ public class MountTests
         var result = await provider.Get<IMountSyncService>().SyncAsync(mount.ConnectionId, gps, options);
 
         Assert.True(result.Success, result.ErrorMessage);
+        Assert.InRange(await mount.ClockOffsetMsAsync(), -TimeSyncSettings.AcceptanceThresholdMs, TimeSyncSettings.AcceptanceThresholdMs);
         await using var client = await mount.ConnectAsync();
-        var before = DateTime.UtcNow;
-        var mountUtc = TcpMountSyncService.JulianDateToUtc(await client.GetJulianDateAsync());
-        var after = DateTime.UtcNow;
-        var offset = (mountUtc - (before + (after - before) / 2)).TotalMilliseconds;
-        Assert.InRange(offset, -TimeSyncSettings.AcceptanceThresholdMs, TimeSyncSettings.AcceptanceThresholdMs);
         Assert.Equal(48.137154, await client.GetLatitudeAsync(), 3);
         Assert.Equal(11.576124, await client.GetLongitudeAsync(), 3);
         Assert.Equal(519.6, await client.GetElevationAsync(), 1);

@@ -65,6 +65,22 @@ public sealed class MountStandIn : IDisposable
         return client;
     }
 
+    /// <summary>The stand-in's clock minus this machine's, from the sample with the shortest round trip.</summary>
+    public async Task<double> ClockOffsetMsAsync()
+    {
+        await using var client = await ConnectAsync();
+        var best = (RttMs: double.MaxValue, OffsetMs: 0.0);
+        for (int i = 0; i < 5; i++)
+        {
+            var before = DateTime.UtcNow;
+            var mountUtc = Services.TcpMountSyncService.JulianDateToUtc(await client.GetJulianDateAsync());
+            var after = DateTime.UtcNow;
+            if ((after - before).TotalMilliseconds < best.RttMs)
+                best = ((after - before).TotalMilliseconds, (mountUtc - (before + (after - before) / 2)).TotalMilliseconds);
+        }
+        return best.OffsetMs;
+    }
+
     public void Dispose()
     {
         _process.Kill(entireProcessTree: true);

@@ -16,10 +16,10 @@ namespace SkySwitchPro.Services;
 public sealed class TimeSyncAlgorithm
 {
     /// <summary>
-    /// Round trips under a millisecond differ by scheduling noise alone, so the relative RTT
-    /// rule measures from at least this much.
+    /// On a fast link the round trips differ by scheduling noise alone, which is small against
+    /// the acceptance threshold; so the relative RTT rule measures from at least this much.
     /// </summary>
-    private const double MinimumTypicalRttMs = 1.0;
+    private const double MinimumTypicalRttMs = 10.0;
 
     private readonly IMonotonicClock _clock;
     private readonly ILogger _logger;
