@@ -12,13 +12,7 @@ public sealed class WpfUiDispatcher : IUiDispatcher
 
     public bool CheckAccess() => Dispatcher.CheckAccess();
 
-    public void Invoke(Action action)
-    {
-        if (Dispatcher.CheckAccess())
-            action();
-        else
-            Dispatcher.Invoke(action);
-    }
+    public void Invoke(Action action) => Dispatcher.Invoke(action);
 
     public void BeginInvoke(Action action) => Dispatcher.BeginInvoke(action);
 
