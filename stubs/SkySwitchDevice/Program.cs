@@ -1,7 +1,8 @@
 // Stand-in for the SkySwitch serial device (CH340 USB adapter, AVR firmware), which is not here.
-// It speaks the device's line protocol (../shared/device-protocol.md) on standard input and
-// output from its own simulated state, and switches to an STK500 v1 bootloader when a command
-// starts with the sync bytes 0x30 0x20, so avrdude's "arduino" programmer can write and verify.
+// It speaks the device's line protocol (as the app's FirmwareProtocolParser reads it) on standard
+// input and output from its own simulated state, and switches to an STK500 v1 bootloader when a
+// command starts with the sync bytes 0x30 0x20, so avrdude's "arduino" programmer can write and
+// verify.
 // Run it behind socat so the app opens it as a serial port:
 //   socat pty,raw,echo=0,link=/tmp/skyswitch EXEC:"dotnet SkySwitchDevice.dll"
 using System.Globalization;
