@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.Extensions.Logging.Abstractions;
 using SkySwitchPro.Models;
 using SkySwitchPro.MountProtocol;
@@ -46,6 +48,52 @@ public class MountTests
         Assert.Equal(48.137154, await client.GetLatitudeAsync(), 3);
         Assert.Equal(11.576124, await client.GetLongitudeAsync(), 3);
         Assert.Equal(519.6, await client.GetElevationAsync(), 1);
+    }
+
+    [Fact]
+    public async Task ClientDropsTheConnectionWhenACommandEndsWithoutItsReply()
+    {
+        // The mount closes the socket after reading the command.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        await using (var client = new TenMicronTcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port))
+        {
+            await client.ConnectAsync();
+            using (var closing = await listener.AcceptTcpClientAsync())
+            {
+                var sending = client.GetFirmwareVersionAsync();
+                await closing.GetStream().ReadExactlyAsync(new byte[":GVN#".Length]);
+                closing.Client.Shutdown(SocketShutdown.Both);
+                await Assert.ThrowsAsync<TenMicronProtocolException>(() => sending);
+            }
+            Assert.False(client.IsConnected);
+        }
+        listener.Stop();
+
+        using var mount = new MountStandIn();
+        // The caller cancels after its command was sent; the reply that comes later is not
+        // read as the answer to the next command.
+        await using (var client = await mount.ConnectAsync())
+        {
+            mount.Pause();
+            using (var cancel = new CancellationTokenSource(300))
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => client.GetJulianDateAsync(cancel.Token));
+            mount.Resume();
+            await client.ConnectAsync();
+            Assert.Equal(0, await client.GetLatitudeAsync());
+        }
+
+        // A caller waiting in line while the first one times out gets a clear error.
+        await using (var client = new TenMicronTcpClient("127.0.0.1", mount.Port, TimeSpan.FromSeconds(1)))
+        {
+            await client.ConnectAsync();
+            mount.Pause();
+            var first = client.GetFirmwareVersionAsync();
+            var second = client.GetFirmwareVersionAsync();
+            await Assert.ThrowsAsync<TenMicronProtocolException>(() => first);
+            await Assert.ThrowsAsync<TenMicronProtocolException>(() => second);
+            mount.Resume();
+        }
     }
 
     [Fact]

@@ -58,6 +58,19 @@ public sealed class MountStandIn : IDisposable
     public int Port { get; }
     public string ConnectionId => $"127.0.0.1:{Port}";
 
+    /// <summary>
+    /// Stops (SIGSTOP) and resumes (SIGCONT) the mount process, which then answers late. The stop
+    /// takes effect a moment after kill returns, so Pause waits for it.
+    /// </summary>
+    public void Pause()
+    {
+        Process.Start("kill", $"-STOP {_process.Id}")!.WaitForExit();
+        while (!File.ReadAllText($"/proc/{_process.Id}/stat").Contains(") T "))
+            Thread.Sleep(5);
+    }
+
+    public void Resume() => Process.Start("kill", $"-CONT {_process.Id}")!.WaitForExit();
+
     public async Task<MountProtocol.TenMicronTcpClient> ConnectAsync()
     {
         var client = new MountProtocol.TenMicronTcpClient("127.0.0.1", Port);

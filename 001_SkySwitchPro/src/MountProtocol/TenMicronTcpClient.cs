@@ -65,12 +65,13 @@ namespace SkySwitchPro.MountProtocol
             {
                 await _client.ConnectAsync(_host, _port, linked.Token).ConfigureAwait(false);
             }
-            catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+            catch (OperationCanceledException)
             {
-                // The connect attempt hit our outer deadline rather than the caller's token.
-                // Dispose the half-open socket so a later retry constructs a fresh TcpClient.
+                // Dispose the half-open socket so a later retry constructs a fresh TcpClient. A
+                // cancel by the caller's token propagates as such; otherwise our outer deadline hit.
                 _client.Dispose();
                 _client = null;
+                if (ct.IsCancellationRequested) throw;
                 throw new TenMicronProtocolException($"Connection to {_host}:{_port} timed out.");
             }
             catch (SocketException ex)
@@ -116,6 +117,8 @@ namespace SkySwitchPro.MountProtocol
             await _transactionLock.WaitAsync(ct).ConfigureAwait(false);
             try
             {
+                // A transaction that held the lock before this one may have dropped the connection.
+                if (!IsConnected) throw new TenMicronProtocolException("Not connected. Call ConnectAsync first.");
                 using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 linked.CancelAfter(_timeout);
 
@@ -133,11 +136,13 @@ namespace SkySwitchPro.MountProtocol
                     // Strip the trailing '#' so callers get plain payload.
                     return response[..^1];
                 }
-                catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+                catch (OperationCanceledException)
                 {
-                    // Only our own per-transaction deadline drops the connection; a
-                    // caller-requested cancel propagates untouched.
+                    // Our own per-transaction deadline and a caller-requested cancel both can leave
+                    // a reply unread, so either drops the connection; the caller's cancel then
+                    // propagates as a cancel.
                     Disconnect();
+                    if (ct.IsCancellationRequested) throw;
                     throw new TenMicronProtocolException($"Timed out waiting for response to '{command}'.");
                 }
                 catch (IOException ex)
@@ -176,6 +181,8 @@ namespace SkySwitchPro.MountProtocol
             await _transactionLock.WaitAsync(ct).ConfigureAwait(false);
             try
             {
+                // A transaction that held the lock before this one may have dropped the connection.
+                if (!IsConnected) throw new TenMicronProtocolException("Not connected. Call ConnectAsync first.");
                 using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 linked.CancelAfter(_timeout);
 
@@ -189,9 +196,10 @@ namespace SkySwitchPro.MountProtocol
                     // rather than an error.
                     return ack == "1";
                 }
-                catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+                catch (OperationCanceledException)
                 {
                     Disconnect();
+                    if (ct.IsCancellationRequested) throw;
                     throw new TenMicronProtocolException($"Timed out waiting for response to '{command}'.");
                 }
                 catch (IOException ex)
@@ -222,6 +230,8 @@ namespace SkySwitchPro.MountProtocol
             await _transactionLock.WaitAsync(ct).ConfigureAwait(false);
             try
             {
+                // A transaction that held the lock before this one may have dropped the connection.
+                if (!IsConnected) throw new TenMicronProtocolException("Not connected. Call ConnectAsync first.");
                 using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 linked.CancelAfter(_timeout);
 
@@ -235,9 +245,10 @@ namespace SkySwitchPro.MountProtocol
                     // before the '#' counts as failure.
                     return ack == "1#";
                 }
-                catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+                catch (OperationCanceledException)
                 {
                     Disconnect();
+                    if (ct.IsCancellationRequested) throw;
                     throw new TenMicronProtocolException($"Timed out waiting for response to '{command}'.");
                 }
                 catch (IOException ex)
@@ -267,11 +278,12 @@ namespace SkySwitchPro.MountProtocol
             var buffer = new byte[ResponseBufferSize];
             while (true)
             {
-                // A zero-byte read means the mount closed the socket; it is reported as a protocol
-                // error rather than looping forever.
+                // A zero-byte read means the mount closed the socket; it is raised as an I/O error,
+                // which drops the connection and is reported as a protocol error, rather than
+                // looping forever.
                 var n = await _stream!.ReadAsync(buffer, ct).ConfigureAwait(false);
                 if (n == 0)
-                    throw new TenMicronProtocolException("Connection closed by mount before response was complete.");
+                    throw new IOException("Connection closed by mount before response was complete.");
 
                 sb.Append(Encoding.ASCII.GetString(buffer, 0, n));
 
@@ -289,7 +301,7 @@ namespace SkySwitchPro.MountProtocol
             var buffer = new byte[1];
             var n = await _stream!.ReadAsync(buffer, ct).ConfigureAwait(false);
             if (n == 0)
-                throw new TenMicronProtocolException("Connection closed by mount before response was complete.");
+                throw new IOException("Connection closed by mount before response was complete.");
             // A single ASCII byte always decodes to a single character, so the comparison with "1"
             // is exact.
             return Encoding.ASCII.GetString(buffer, 0, 1);
