@@ -286,15 +286,17 @@ public partial class App : Application
         }
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         // Shut the DI host down cleanly so hosted services and the serial
-        // connection are stopped and disposed before the process exits.
+        // connection are stopped and disposed before the process exits. The process ends once
+        // OnExit returns, so each step is waited for here; it runs on a pool thread, so nothing
+        // in it needs the UI thread that waits.
         try
         {
             // The 5-second limit caps how long hosted services get to stop before shutdown moves
             // on to disposal.
-            await _host.StopAsync(TimeSpan.FromSeconds(5));
+            Task.Run(() => _host.StopAsync(TimeSpan.FromSeconds(5))).GetAwaiter().GetResult();
         }
         catch (Exception stopEx)
         {
@@ -304,9 +306,9 @@ public partial class App : Application
         try
         {
             // DisposeAsync is preferred when available, so async-disposable services are disposed
-            // without blocking.
+            // asynchronously.
             if (_host is IAsyncDisposable asyncDisposable)
-                await asyncDisposable.DisposeAsync();
+                Task.Run(() => asyncDisposable.DisposeAsync().AsTask()).GetAwaiter().GetResult();
             else
                 _host.Dispose();
         }
