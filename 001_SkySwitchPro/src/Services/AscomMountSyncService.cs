@@ -108,14 +108,14 @@ public sealed class AscomMountSyncService : IAscomMountSyncService
         {
             try
             {
-                tcs.SetResult(RunSync(ascomProgId, utcDateTime, lat, lon, elevation,
+                tcs.TrySetResult(RunSync(ascomProgId, utcDateTime, lat, lon, elevation,
                     options.SyncTime, options.SyncLocation));
             }
             catch (Exception ex)
             {
-                // SetResult is used here while cancellation uses TrySetResult; if cancellation
-                // already completed the task, this call throws on the worker thread.
-                tcs.SetResult(AscomSyncResult.Fail("ASCOM sync failed: " + ex.Message));
+                // TrySetResult, as cancellation uses, so a task that cancellation already
+                // completed keeps that result.
+                tcs.TrySetResult(AscomSyncResult.Fail("ASCOM sync failed: " + ex.Message));
             }
         })
         { IsBackground = true };
@@ -125,10 +125,11 @@ public sealed class AscomMountSyncService : IAscomMountSyncService
         thread.Start();
 
         // Cancellation only completes the returned task with "Cancelled"; the STA thread keeps
-        // running the COM calls to completion. The registration is disposed when the method
-        // returns, before the task completes.
-        using (cancellationToken.Register(() => tcs.TrySetResult(AscomSyncResult.Fail("Cancelled"))))
-            return tcs.Task;
+        // running the COM calls to completion. The registration is disposed once the task
+        // completes.
+        var registration = cancellationToken.Register(() => tcs.TrySetResult(AscomSyncResult.Fail("Cancelled")));
+        tcs.Task.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
+        return tcs.Task;
     }
 
     public async Task<bool> ProbeAsync(string ascomProgId, CancellationToken cancellationToken = default)
@@ -150,8 +151,8 @@ public sealed class AscomMountSyncService : IAscomMountSyncService
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
 
-        // Unlike SyncAsync, this awaits inside the using block, so cancellation stays registered
-        // until the probe finishes. Cancelling yields false but does not stop the probe thread.
+        // This awaits inside the using block, so cancellation stays registered until the task
+        // completes. Cancelling yields false but does not stop the probe thread.
         using (cancellationToken.Register(() => tcs.TrySetResult(false)))
             return await tcs.Task.ConfigureAwait(false);
     }
