@@ -48,6 +48,20 @@ public class MountTests
         Assert.Equal(48.137154, await client.GetLatitudeAsync(), 3);
         Assert.Equal(11.576124, await client.GetLongitudeAsync(), 3);
         Assert.Equal(519.6, await client.GetElevationAsync(), 1);
+
+        // With no time reference the GPS time counts from when the sync was asked for, so the
+        // wait for another sync's gate is not lost; the GPS time drops the milliseconds.
+        now = DateTime.UtcNow;
+        gps.UtcHms = uint.Parse(now.ToString("HHmmss"));
+        gps.UtcDate = uint.Parse(now.ToString("yyMMdd"));
+        Task<MountSyncResult> waiting;
+        using (await provider.Get<IMountSyncGate>().AcquireAsync())
+        {
+            waiting = provider.Get<IMountSyncService>().SyncAsync(mount.ConnectionId, gps, new MountSyncOptions { SyncTime = true });
+            await Task.Delay(1500);
+        }
+        Assert.True((await waiting).Success, (await waiting).ErrorMessage);
+        Assert.InRange(await mount.ClockOffsetMsAsync() + now.Millisecond, -TimeSyncSettings.AcceptanceThresholdMs, TimeSyncSettings.AcceptanceThresholdMs);
     }
 
     [Fact]

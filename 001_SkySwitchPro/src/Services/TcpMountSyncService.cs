@@ -120,6 +120,8 @@ public sealed class TcpMountSyncService : IMountSyncService
             return MountSyncResult.Fail("No sync parameters selected");
 
         DateTime utcUtc = default;
+        // The monotonic tick at which the GPS time is taken, before any gate wait or connect.
+        var utcTakenTicks = _monotonicClock.GetTimestamp();
         if (options.SyncTime)
         {
             if (!gps.UtcOk || !gps.UtcDateOk)
@@ -252,9 +254,10 @@ public sealed class TcpMountSyncService : IMountSyncService
             try
             {
                 // A caller-supplied reference pairs a UTC instant with the monotonic tick at which
-                // it was taken; without one, the parsed GPS time is paired with now.
+                // it was taken; without one, the parsed GPS time is paired with the tick taken
+                // when the sync began.
                 var reference = options.TimeReference
-                    ?? new GpsTimeReference(utcUtc, _monotonicClock.GetTimestamp());
+                    ?? new GpsTimeReference(utcUtc, utcTakenTicks);
                 var referenceUtc = reference.ReferenceUtc;
                 // Ticks elapsed since the reference, converted to ms: 5,000,000 ticks at 10 MHz
                 // frequency gives 500 ms.
