@@ -21,11 +21,16 @@ public class FirmwareTests
         var deviceService = provider.Get<IDeviceService>();
         await deviceService.ConnectAsync(device.PortPath);
         var package = MakePackage(new() { ["firmware.hex"] = Hex, ["firmware.hex.sha256"] = Sha256(Hex) + "  firmware.hex\n", ["manifest.json"] = "{ \"version\": \"0.2.0\", \"mcu\": \"atmega328p\" }" });
+        var dialogs = new ConfirmingDialogs(package);
         var viewModel = new AboutViewModel(deviceService, provider.Get<IDeviceEvents>(), provider.Get<IFirmwareUpdateService>(),
-            new InlineDispatcher(), new ConfirmingDialogs(package), NullLogger<AboutViewModel>.Instance);
+            new InlineDispatcher(), dialogs, NullLogger<AboutViewModel>.Instance);
 
         viewModel.SetFirmwarePathCommand.Execute(null);
-        await viewModel.UpdateFirmwareCommand.ExecuteAsync(null);
+        var update = viewModel.UpdateFirmwareCommand.ExecuteAsync(null);
+        // The user asks to cancel, and the update ends while the confirmation is open.
+        dialogs.BeforeAnswer = () => update.Wait();
+        await Task.Run(() => viewModel.CancelFirmwareUpdateCommand.Execute(null));
+        await update;
 
         Assert.Equal("Firmware 0.2.0 updated successfully!", viewModel.FirmwareUpdateStatus);
         Assert.Equal(100, viewModel.FirmwareUpdateProgressPercent);
@@ -80,11 +85,19 @@ public class FirmwareTests
         public void Report(FirmwareUpdateProgress value) => report(value);
     }
 
-    /// <summary>The user picks <paramref name="package"/> and confirms every question.</summary>
+    /// <summary>
+    /// The user picks <paramref name="package"/> and confirms every question, once
+    /// <see cref="BeforeAnswer"/> has run.
+    /// </summary>
     private sealed class ConfirmingDialogs(string package) : IDialogService
     {
+        public Action BeforeAnswer { get; set; } = () => { };
         public string? ShowOpenFile(OpenFileDialogOptions options) => package;
-        public bool ShowConfirmation(string message, string title, bool isDestructive = false) => true;
+        public bool ShowConfirmation(string message, string title, bool isDestructive = false)
+        {
+            BeforeAnswer();
+            return true;
+        }
         public string? ShowSaveFile(SaveFileDialogOptions options) => null;
         public string? ShowOpenFolder(OpenFolderDialogOptions options) => null;
         public double? AskDouble(string prompt, double currentValue) => null;

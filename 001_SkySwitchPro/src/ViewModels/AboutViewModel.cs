@@ -259,7 +259,7 @@ public partial class AboutViewModel : BaseViewModel, IDisposable
         }
 
         // The null check happens before this dialog. If the update finishes while the dialog is
-        // open, the field may be null by the time Cancel runs below.
+        // open, the field may be null by the time Cancel runs below, which then does nothing.
         if (_dialogService.ShowConfirmation(
                 "Cancelling now may leave the device firmware corrupted.\n\nCancel anyway?",
                 "Cancel firmware update",
@@ -270,7 +270,7 @@ public partial class AboutViewModel : BaseViewModel, IDisposable
 
         try
         {
-            _firmwareUpdateCts.Cancel();
+            _firmwareUpdateCts?.Cancel();
         }
         catch (ObjectDisposedException)
         {
