@@ -60,7 +60,8 @@ public class MountTests
             waiting = provider.Get<IMountSyncService>().SyncAsync(mount.ConnectionId, gps, new MountSyncOptions { SyncTime = true });
             await Task.Delay(1500);
         }
-        Assert.True((await waiting).Success, (await waiting).ErrorMessage);
+        var waited = await waiting;
+        Assert.True(waited.Success, waited.ErrorMessage);
         Assert.InRange(await mount.ClockOffsetMsAsync() + now.Millisecond, -TimeSyncSettings.AcceptanceThresholdMs, TimeSyncSettings.AcceptanceThresholdMs);
     }
 
