@@ -101,7 +101,7 @@ public class ScreenTests
         foreach (var viewModel in new[] { typeof(StatusViewModel), typeof(ConfigViewModel), typeof(ChartViewModel), typeof(AboutViewModel) })
         {
             var view = viewModel.Name.Replace("ViewModel", "View");
-            var xaml = File.ReadAllText(Path.Combine(root, "001_SkySwitchPro", "src", "Views", view + ".xaml"));
+            var xaml = File.ReadAllText(Path.Combine(root, "SkySwitchPro", "src", "Views", view + ".xaml"));
             var paths = Regex.Matches(xaml, @"\{Binding ([\w.]+)").Select(m => m.Groups[1].Value).ToList();
             Assert.NotEmpty(paths);
             foreach (var path in paths)
