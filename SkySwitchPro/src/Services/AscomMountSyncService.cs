@@ -62,7 +62,7 @@ public sealed class AscomMountSyncService : IAscomMountSyncService
             // reads cannot throw here.
             var date = gps.UtcDate!.Value;
             var time = gps.UtcHms!.Value;
-            // UtcDate is packed as ddmmyy and UtcHms as hhmmss, so e.g. date 150324 gives yr 2024,
+            // UtcDate is packed as yymmdd and UtcHms as hhmmss, so e.g. date 240315 gives yr 2024,
             // mo 3, dy 15 and time 203015 gives 20:30:15. The two-digit year is taken as 20xx.
             int yr   = 2000 + (int)(date / 10000);
             int mo   =        (int)(date / 100 % 100);

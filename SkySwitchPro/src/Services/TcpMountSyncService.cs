@@ -141,8 +141,8 @@ public sealed class TcpMountSyncService : IMountSyncService
             var datePacked = gps.UtcDate.Value;
             var timePacked = gps.UtcHms.Value;
 
-            // UtcDate is packed as ddmmyy-style digits read as yymmdd here: 250315 gives year
-            // 2025, month 3, day 15. Years are assumed to be 2000-based.
+            // UtcDate is packed as yymmdd: 250315 gives year 2025, month 3, day 15. Years are
+            // assumed to be 2000-based.
             int year = 2000 + (int)(datePacked / 10000);
             int month = (int)(datePacked / 100 % 100);
             int day   = (int)(datePacked % 100);
