@@ -119,7 +119,7 @@ public sealed class TcpMountSyncService : IMountSyncService
         if (!options.Any)
             return MountSyncResult.Fail("No sync parameters selected");
 
-        DateTime utcUtc = default;
+        DateTime utcDateTime = default;
         // The monotonic tick at which the GPS time is taken, before any gate wait or connect.
         var utcTakenTicks = _monotonicClock.GetTimestamp();
         if (options.SyncTime)
@@ -165,7 +165,7 @@ public sealed class TcpMountSyncService : IMountSyncService
             {
                 // Catches impossible dates such as 30 February that passed the coarse range check
                 // above.
-                utcUtc = new DateTime(year, month, day, hour, min, sec, DateTimeKind.Utc);
+                utcDateTime = new DateTime(year, month, day, hour, min, sec, DateTimeKind.Utc);
             }
             catch (ArgumentOutOfRangeException ex)
             {
@@ -175,16 +175,16 @@ public sealed class TcpMountSyncService : IMountSyncService
 
         // Missing coordinates become 0.0 only as placeholders; they are sent only when
         // SyncLocation is set, and that path rejects missing values first.
-        double latDouble  = gps.Latitude  ?? 0.0;
-        double longDouble = gps.Longitude ?? 0.0;
+        double latitude  = gps.Latitude  ?? 0.0;
+        double longitude = gps.Longitude ?? 0.0;
 
         if (options.SyncLocation)
         {
             if (!gps.Latitude.HasValue || !gps.Longitude.HasValue)
                 return MountSyncResult.Fail("GPS position missing");
 
-            if (latDouble < -90.0 || latDouble > 90.0 || longDouble < -180.0 || longDouble > 180.0)
-                return MountSyncResult.Fail($"Coordinates out of range: lat={latDouble}, lon={longDouble}");
+            if (latitude < -90.0 || latitude > 90.0 || longitude < -180.0 || longitude > 180.0)
+                return MountSyncResult.Fail($"Coordinates out of range: lat={latitude}, lon={longitude}");
         }
 
         double? elevationMeters = null;
@@ -240,7 +240,6 @@ public sealed class TcpMountSyncService : IMountSyncService
         bool timeSynced = false;
         bool locationSynced = false;
         bool elevationSynced = false;
-        int? clockCorrectionAppliedMs = null;
         string? errors = null;
         int? requestedCorrectionMs = null;
         int? appliedCorrectionMs = null;
@@ -257,7 +256,7 @@ public sealed class TcpMountSyncService : IMountSyncService
                 // it was taken; without one, the parsed GPS time is paired with the tick taken
                 // when the sync began.
                 var reference = options.TimeReference
-                    ?? new GpsTimeReference(utcUtc, utcTakenTicks);
+                    ?? new GpsTimeReference(utcDateTime, utcTakenTicks);
                 var referenceUtc = reference.ReferenceUtc;
                 // Ticks elapsed since the reference, converted to ms: 5,000,000 ticks at 10 MHz
                 // frequency gives 500 ms.
@@ -284,7 +283,6 @@ public sealed class TcpMountSyncService : IMountSyncService
                     verificationSucceeded = result.VerificationSucceeded;
                     medianRttMs = result.MedianRttMs;
                     validSampleCount = result.ValidSampleCount;
-                    clockCorrectionAppliedMs = result.AppliedCorrectionMs;
                     timeSynced = result.Success;
 
                     if (!result.Success && result.ErrorMessage is not null)
@@ -323,12 +321,12 @@ public sealed class TcpMountSyncService : IMountSyncService
             {
                 // Longitude is sent even if latitude was rejected; both results are reported
                 // together.
-                bool latOk = await transport.SetLatitudeAsync(latDouble, cancellationToken).ConfigureAwait(false);
-                bool lonOk = await transport.SetLongitudeAsync(longDouble, cancellationToken).ConfigureAwait(false);
+                bool latOk = await transport.SetLatitudeAsync(latitude, cancellationToken).ConfigureAwait(false);
+                bool lonOk = await transport.SetLongitudeAsync(longitude, cancellationToken).ConfigureAwait(false);
                 if (latOk && lonOk)
                 {
                     locationSynced = true;
-                    _logger.LogDebug("[LOCATION] location sent lat={Lat}, lon={Lon}", latDouble, longDouble);
+                    _logger.LogDebug("[LOCATION] location sent lat={Lat}, lon={Lon}", latitude, longitude);
                 }
                 else
                 {
@@ -398,8 +396,8 @@ public sealed class TcpMountSyncService : IMountSyncService
             TimeSynced     = timeSynced,
             LocationSynced = locationSynced,
             ElevationSynced = elevationSynced,
-            UtcSent        = timeSynced ? utcUtc : (DateTime?)null,
-            ClockCorrectionAppliedMs = clockCorrectionAppliedMs,
+            UtcSent        = timeSynced ? utcDateTime : null,
+            ClockCorrectionAppliedMs = appliedCorrectionMs,
             RequestedCorrectionMs = requestedCorrectionMs,
             AppliedCorrectionMs = appliedCorrectionMs,
             ResidualOffsetMs = residualOffsetMs,
