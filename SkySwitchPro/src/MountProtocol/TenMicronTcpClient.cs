@@ -344,11 +344,11 @@ namespace SkySwitchPro.MountProtocol
 
             var datePart = response[..commaIndex];
             var hoursMinutesPart = response[(commaIndex + 1)..dotIndex];
-            var fractionalSecondPart = response[(dotIndex + 1)..];
+            var tenthsOfMinutePart = response[(dotIndex + 1)..];
 
             if (!DateTime.TryParseExact(datePart, "MM:dd:yy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var date) ||
                 !TimeSpan.TryParseExact(hoursMinutesPart, @"hh\:mm", System.Globalization.CultureInfo.InvariantCulture, out var hoursMinutes) ||
-                !int.TryParse(fractionalSecondPart, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var fractionalTenthsOfSecond))
+                !int.TryParse(tenthsOfMinutePart, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var tenthsOfMinute))
             {
                 throw new TenMicronProtocolException($"Malformed UTC response: '{response}'");
             }
@@ -356,7 +356,7 @@ namespace SkySwitchPro.MountProtocol
             // DateTimeKind.Unspecified is a real bug source — any downstream Julian
             // Date/sunrise/sunset conversion may silently treat it as local time.
             return DateTime.SpecifyKind(
-                date.Add(hoursMinutes).AddSeconds(fractionalTenthsOfSecond * 6),
+                date.Add(hoursMinutes).AddSeconds(tenthsOfMinute * 6),
                 DateTimeKind.Utc);
         }
 
