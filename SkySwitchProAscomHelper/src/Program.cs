@@ -18,9 +18,8 @@ namespace SkySwitchPro.AscomHelper
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
 
-                // Despite the name, this is the driver id to preselect; the device type is fixed
-                // to Telescope below.
-                string deviceType = args.Length > 0 ? (args[0] ?? string.Empty) : string.Empty;
+                // The driver id to preselect; the device type is fixed to Telescope below.
+                string currentProgId = args.Length > 0 ? (args[0] ?? string.Empty) : string.Empty;
 
                 Type? chooserType = Type.GetTypeFromProgID("ASCOM.Utilities.Chooser");
                 if (chooserType == null)
@@ -40,7 +39,7 @@ namespace SkySwitchPro.AscomHelper
                 {
                     dynamic c = chooser;
                     c.DeviceType = "Telescope";
-                    string? pick = c.Choose(deviceType);
+                    string? pick = c.Choose(currentProgId);
                     // A cancelled dialog prints an empty line, still with exit code 0.
                     Console.WriteLine(pick ?? string.Empty);
                     return 0;
