@@ -134,7 +134,7 @@ public partial class App : Application
             Log.Fatal("Unhandled AppDomain exception (non-CLR). IsTerminating={IsTerminating}", e.IsTerminating);
     }
 
-    private static void OnUnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs e)
+    private static void OnUnobservedTaskException(object? sender, UnobservedTaskExceptionEventArgs e)
     {
         Log.Error(e.Exception, "Unobserved task exception");
         // The exception is logged first and then marked observed, so it is handled here only once.
