@@ -208,7 +208,7 @@ public partial class AboutViewModel : BaseViewModel, IDisposable
             // so property changes always reach the UI thread.
             var progress = new Progress<FirmwareUpdateProgress>(OnFirmwareProgress);
 
-            var result = await _deviceService.UpdateFirmwareAsync(FirmwarePackagePath!, progress, ct);
+            var result = await _deviceService.UpdateFirmwareAsync(FirmwarePackagePath, progress, ct);
             if (result.Success)
             {
                 FirmwareUpdateStatus = string.IsNullOrWhiteSpace(result.FirmwareVersion)
