@@ -435,9 +435,9 @@ namespace SkySwitchPro.MountProtocol
         public async Task<double> GetTemperatureAsync(CancellationToken ct = default)
         {
             var response = await SendCommandAsync(":GRTMP#", ct).ConfigureAwait(false);
-            if (!TryParseInvariant(response, out var temp))
+            if (!TryParseInvariant(response, out var temperature))
                 throw new TenMicronProtocolException($"Malformed temperature response: '{response}'");
-            return temp;
+            return temperature;
         }
 
         public async Task<bool> SetTemperatureAsync(double temperature, CancellationToken ct = default)
